@@ -5,9 +5,7 @@ using AutoMapper.QueryableExtensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.DependencyInjection;
-using Aldavo.Labs.Abstractions.Repository.Exceptions;
 using Aldavo.Labs.Abstractions.Repository.Middlewares;
-using Aldavo.Labs.Abstractions.Repository.ModelBuilder.Abstractions;
 using Aldavo.Labs.Abstractions.Repository.Models;
 
 namespace Aldavo.Labs.Abstractions.Repository.Contracts;

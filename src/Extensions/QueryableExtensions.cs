@@ -51,9 +51,10 @@ public static class QueryableExtensions
         var properties = SmartProperty.ForPropertiesOf<TEntity>(request.OrderBy ?? string.Empty);
 
         // Fields become one comma-joined dynamic expression, e.g. "code,-name" gives "np(Code),
-        // np(Name) desc", so the first field is primary.
+        // np(Name) desc", so the first field is primary. The parser must accept np() as well as
+        // plain properties.
         return properties.Any()
-            ? queryable.OrderBy(string.Join(", ", properties.Select(sp => sp.SortingString)))
+            ? queryable.OrderBy(new ParsingConfig { RestrictOrderByToPropertyOrField = false }, string.Join(", ", properties.Select(sp => sp.SortingString)))
             : queryable;
     }
 }

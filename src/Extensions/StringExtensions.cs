@@ -1,4 +1,4 @@
-using Aldavo.Labs.Abstractions.Repository.Interfaces;
+using Aldavo.Labs.Abstractions.Repository.Contracts;
 using Aldavo.Labs.Abstractions.Repository.Models;
 
 namespace Aldavo.Labs.Abstractions.Repository.Extensions;

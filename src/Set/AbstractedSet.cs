@@ -270,6 +270,19 @@ internal partial class AbstractedSet<TEntity, TDbContext> : IAbstractedSet<TEnti
         => GetOneAsync(referenceKey, set => set, cancellationToken);
 
     /// <inheritdoc />
+    public Task<TEntity?> GetOneAsync(object referenceKey, Func<DbSet<TEntity>, IQueryable<TEntity>> setConfig, CancellationToken cancellationToken = default)
+    {
+        // Check model has a primary key attribute
+        if (HasKeyAttribute is false)
+        {
+            throw new InvalidOperationException(typeof(TEntity).FullName + " doesn't have a unique primary Key");
+        }
+
+        // Match the primary key column against the given key
+        return GetOneAsync(entity => EF.Property<object>(entity, _identityPropertyName).Equals(referenceKey), setConfig, cancellationToken);
+    }
+
+    /// <inheritdoc />
     public Task<IEnumerable<TResult>> SelectManyAsync<TResult>(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default)
         => SelectManyAsync<TResult>(predicate, set => set, cancellationToken);
 

@@ -8,7 +8,7 @@ namespace Aldavo.Labs.Abstractions.Repository.Set;
 ///     Define a typed Set Repository with CRUD capabilities
 /// </summary>
 /// <typeparam name="TEntity">The stored entity type</typeparam>
-public interface IAbstractedSet<TEntity>
+public partial interface IAbstractedSet<TEntity>
     where TEntity : class
 {
     #region CRUD Operations

@@ -14,5 +14,6 @@ public enum DynamicOperator
     /// <summary>
     /// IsEmpty and IsNotEmpty test the property alone and need no compare value.
     /// </summary>
-    IsEmpty, IsNotEmpty
+    IsEmpty, IsNotEmpty,
+    Or
 }
