@@ -313,11 +313,11 @@ internal partial class AbstractedSet<TEntity, TDbContext> : IAbstractedSet<TEnti
         CancellationToken cancellationToken = default
     )
     {
-        // Retrieve the query
-        var query = AsQueryable(predicate);
+        // Retrieve the matches once: the update may take them out of the predicate
+        var entities = await AsQueryable(predicate).ToArrayAsync(cancellationToken);
 
         // Update all entities
-        foreach (var entity in query)
+        foreach (var entity in entities)
         {
             // Update entity
             updateAction(entity);
@@ -329,8 +329,8 @@ internal partial class AbstractedSet<TEntity, TDbContext> : IAbstractedSet<TEnti
         // Save changes
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        // Re-fetch entities to return
-        return await query.ToArrayAsync(cancellationToken);
+        // Return the updated entities
+        return entities;
     }
 
     /// <inheritdoc />
