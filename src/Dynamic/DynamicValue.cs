@@ -138,7 +138,7 @@ public class DynamicValue : IEquatable<DynamicValue>
             // and the resulting constant is typed as the property type.
             if (!int.TryParse(this.ToString(), out var n))
                 throw new InvalidCastException($"Value {this} could not be parsed to a valid integer value");
-            return Expression.Constant(n, prop.Type);
+            return Expression.Constant(Convert.ChangeType(n, prop.Type.GetRealType()), prop.Type);
         }
         
         if (prop.Type.IsNumericType() && prop.Type.IsEnum)

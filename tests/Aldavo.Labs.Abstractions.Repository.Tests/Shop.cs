@@ -158,6 +158,13 @@ public sealed class Shop : IDisposable
         return products;
     }
 
+    // Four products of two categories, two of them in a city
+    public Product[] SeedCatalogue() => Seed(
+        new Product { Name = "Saw", Code = "B", Price = 30, InStock = true, Added = new DateTime(2024, 5, 1), City = new City { Code = "TO" } },
+        new Product { Name = "Drill", Code = "A", Price = 80, Added = new DateTime(2024, 6, 1) },
+        new Product { Name = "Glue", Price = 5, Category = Category.Toy, InStock = true, Added = new DateTime(2024, 5, 1), City = new City { Code = "MI" } },
+        new Product { Name = "Nail", Code = "A", Price = 2, Category = Category.Toy, Added = new DateTime(2024, 7, 1) });
+
     public void Dispose()
     {
         _scope.Dispose();
