@@ -7,10 +7,13 @@ namespace Aldavo.Labs.Abstractions.Repository.Tests;
 
 public class DynamicRefineTests
 {
-    // The query string applied as a controller applies Request.Query; the names of the rows, sorted
+    // The query string applied as a controller applies Request.Query
+    private static IQueryable<Product> Refined(Shop shop, string queryString) =>
+        shop.Repository.Query().DynamicRefine(new QueryCollection(QueryHelpers.ParseQuery(queryString)));
+
+    // The names of the rows that the query string keeps, sorted
     private static string[] Refine(Shop shop, string queryString) =>
-        shop.Repository.Query().DynamicRefine(new QueryCollection(QueryHelpers.ParseQuery(queryString)))
-            .Select(p => p.Name).AsEnumerable().Order().ToArray();
+        Refined(shop, queryString).Select(p => p.Name).AsEnumerable().Order().ToArray();
 
     [Fact]
     public void DynamicRefine_FiltersAndOrdersByTheQueryString()
@@ -18,7 +21,7 @@ public class DynamicRefineTests
         using var shop = new Shop();
         shop.SeedCatalogue();
 
-        var query = shop.Repository.Query().DynamicRefine(new QueryCollection(QueryHelpers.ParseQuery("?category=tool&_OrderBy=-price")));
+        var query = Refined(shop, "?category=tool&_OrderBy=-price");
 
         Assert.Equal(new[] { "Drill", "Saw" }, query.Select(p => p.Name));
     }
@@ -55,7 +58,7 @@ public class DynamicRefineTests
         using var shop = new Shop();
         shop.SeedCatalogue();
 
-        var query = shop.Repository.Query().DynamicRefine(new QueryCollection(QueryHelpers.ParseQuery(queryString)));
+        var query = Refined(shop, queryString);
 
         Assert.Equal(names.Split(','), query.Select(p => p.Name));
     }
@@ -66,7 +69,7 @@ public class DynamicRefineTests
         using var shop = new Shop();
         shop.SeedCatalogue();
 
-        var query = shop.Repository.Query().DynamicRefine(new QueryCollection(QueryHelpers.ParseQuery("?_Distinct=category")));
+        var query = Refined(shop, "?_Distinct=category");
 
         Assert.Equal(new[] { Category.Tool, Category.Toy }, query.AsEnumerable().Select(p => p.Category).Order());
     }
