@@ -64,7 +64,7 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
     private static IEnumerable<Type> GetImplementationsOf<T>() =>
         AppDomain.CurrentDomain.GetAssemblies()
                  .SelectMany(a => a.GetTypes())
-                 .Where(t => t.IsAssignableTo(typeof(T)) && t.IsClass);
+                 .Where(t => t.IsAssignableTo(typeof(T)) && t.IsClass && !t.IsAbstract);
 
     // This collection act as a cache for speeding up the middlewares loading (cause loading assemblies is a heavy task)
     // The `Type` key is the interface type, and the value is a collection of types implementing the given interface
@@ -474,7 +474,7 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
     /// <param name="key">Primary Key, that could be composite (multiple values)</param>
     /// <param name="cancellationToken">The <see cref="CancellationToken"/> which allows operation propagation and graceful cancellation.</param>
     /// <returns>(null) if the item wasn't found, an instance of the given type otherwise</returns>
-    public Task<TEntity?> GetOneAsync(object key, CancellationToken cancellationToken = new()) => AsSet().FindAsync(new[] { key }, cancellationToken).AsTask()!;
+    public Task<TEntity?> GetOneAsync(object key, CancellationToken cancellationToken = new()) => AsSet().FindAsync(key as object[] ?? new[] { key }, cancellationToken).AsTask()!;
 
 
     /// <summary>

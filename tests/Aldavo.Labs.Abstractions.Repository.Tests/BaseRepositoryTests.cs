@@ -33,6 +33,8 @@ public class BaseRepositoryTests
         var repository = shop.Repository;
 
         Assert.Equal("Saw", (await repository.GetOneAsync(saw.Id))?.Name);
+        await using (var fresh = shop.Fresh()) { fresh.Tags.Add(new Tag { ProductId = saw.Id, Label = "red" }); fresh.SaveChanges(); }
+        Assert.Equal("red", (await shop.Tags.GetOneAsync(new object[] { saw.Id, "red" }))?.Label);
         Assert.Equal(drill.Id, (await repository.GetOneAsync(p => p.Name == "Drill"))?.Id);
         Assert.Equal("TO", (await repository.GetOneAsync(p => p.Name == "Saw", set => set.Include(p => p.City)))?.City?.Code);
         Assert.Equal(2, (await repository.GetManyAsync()).Count());

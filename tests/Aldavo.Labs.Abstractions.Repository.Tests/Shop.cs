@@ -23,6 +23,7 @@ public class Product
     public string? Code { get; set; }
     public double Price { get; set; }
     public Category Category { get; set; }
+    public Category? FormerCategory { get; set; }
     public bool InStock { get; set; }
     public DateTime Added { get; set; }
     public int? CityId { get; set; }
@@ -73,6 +74,8 @@ public class ProductRepository(IServiceProvider serviceProvider) : BaseRepositor
     protected override bool CouldDelete(Product entity) => entity.Name != "Locked";
 }
 
+public class TagRepository(IServiceProvider serviceProvider) : BaseRepository<Tag, ShopContext>(serviceProvider);
+
 public class ProductSetRepository(ShopContext dbContext) : AbstractedRepository<Product, ShopContext>(dbContext);
 
 public class TagSetRepository(ShopContext dbContext) : AbstractedRepository<Tag, ShopContext>(dbContext);
@@ -83,7 +86,12 @@ public class Journal
     public List<string> Lines { get; } = new();
 }
 
-// Middlewares are not registered: the repository finds them in the loaded assemblies
+// Middlewares are not registered: the repository finds them in the loaded assemblies, and skips abstract ones
+public abstract class RecordingMiddleware : IBeforeCreateMiddleware<Product>
+{
+    public abstract Task ExecuteAsync(EntityCreationDescriptor<Product>[] descriptors, DbContext dbContext);
+}
+
 public class RecordCreating(Journal? journal = null) : IBeforeCreateMiddleware<Product>
 {
     public Task ExecuteAsync(EntityCreationDescriptor<Product>[] descriptors, DbContext dbContext)
@@ -135,7 +143,8 @@ public sealed class Shop : IDisposable
         var services = new ServiceCollection()
             .AddDbContext<ShopContext>(o => o.UseSqlite(_connection))
             .AddSingleton<Journal>()
-            .AddScoped<ProductRepository>();
+            .AddScoped<ProductRepository>()
+            .AddScoped<TagRepository>();
         if (withMapper) services.AddAutoMapper(cfg => cfg.AddProfile<ShopProfile>());
         _provider = services.BuildServiceProvider();
         _scope = _provider.CreateScope();
@@ -144,6 +153,7 @@ public sealed class Shop : IDisposable
 
     public ShopContext Context => _scope.ServiceProvider.GetRequiredService<ShopContext>();
     public ProductRepository Repository => _scope.ServiceProvider.GetRequiredService<ProductRepository>();
+    public TagRepository Tags => _scope.ServiceProvider.GetRequiredService<TagRepository>();
     public List<string> Journal => _provider.GetRequiredService<Journal>().Lines;
 
     // A context of its own, so what it reads comes from the database and not from a change tracker
@@ -160,7 +170,7 @@ public sealed class Shop : IDisposable
 
     // Four products of two categories, two of them in a city
     public Product[] SeedCatalogue() => Seed(
-        new Product { Name = "Saw", Code = "B", Price = 30, InStock = true, Added = new DateTime(2024, 5, 1), City = new City { Code = "TO" } },
+        new Product { Name = "Saw", Code = "B", Price = 30, FormerCategory = Category.Toy, InStock = true, Added = new DateTime(2024, 5, 1), City = new City { Code = "TO" } },
         new Product { Name = "Drill", Code = "A", Price = 80, Added = new DateTime(2024, 6, 1) },
         new Product { Name = "Glue", Price = 5, Category = Category.Toy, InStock = true, Added = new DateTime(2024, 5, 1), City = new City { Code = "MI" } },
         new Product { Name = "Nail", Code = "A", Price = 2, Category = Category.Toy, Added = new DateTime(2024, 7, 1) });
