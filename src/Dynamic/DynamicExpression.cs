@@ -110,7 +110,8 @@ public class DynamicExpression<T> where T : class
             // Key-Value action to apply pageSize... Key = _PageSize = items to take from the query (pages)
             if (GetIntReservedValue(entry, "_PageSize", out var size))
             {
-                // PageSize and Page are only stored here; RefineQuery does not apply them.
+                // PageSize and Page are stored here; RefineQuery applies them through the Skip
+                // and Take that DynamicRequest derives from them.
                 request.PageSize = size;
                 continue;
             }

@@ -93,9 +93,9 @@ public class DynamicValue : IEquatable<DynamicValue>
         return this.Operator switch
         {
             DynamicOperator.Equals =>
-                Expression.Equal(prop.Type.IsEnum ? prop.GetNumberComparingValue() : prop, constant),
+                Expression.Equal(prop.Type.GetRealType().IsEnum ? prop.GetNumberComparingValue() : prop, constant),
             DynamicOperator.NotEquals =>
-                Expression.Not(Expression.Equal(prop.Type.IsEnum ? prop.GetNumberComparingValue() : prop, constant)),
+                Expression.Not(Expression.Equal(prop.Type.GetRealType().IsEnum ? prop.GetNumberComparingValue() : prop, constant)),
 
             DynamicOperator.GreaterThan =>
                 Expression.GreaterThan(prop.GetNumberComparingValue(), constant),
@@ -132,7 +132,7 @@ public class DynamicValue : IEquatable<DynamicValue>
     /// </summary>
     private ConstantExpression GetConstantExpressionForProp(Expression prop)
     {
-        if (prop.Type.IsNumericType() && !prop.Type.IsEnum)
+        if (prop.Type.IsNumericType() && !prop.Type.GetRealType().IsEnum)
         {
             // Every numeric type is parsed as int, so "1.5" throws even for a decimal property,
             // and the resulting constant is typed as the property type.
@@ -141,11 +141,11 @@ public class DynamicValue : IEquatable<DynamicValue>
             return Expression.Constant(Convert.ChangeType(n, prop.Type.GetRealType()), prop.Type);
         }
         
-        if (prop.Type.IsNumericType() && prop.Type.IsEnum)
+        if (prop.Type.IsNumericType() && prop.Type.GetRealType().IsEnum)
         {
-            if (!Enum.TryParse(prop.Type, this.ToString(), true, out var enumValue) || enumValue == null)
+            if (!Enum.TryParse(prop.Type.GetRealType(), this.ToString(), true, out var enumValue) || enumValue == null)
                 throw new InvalidCastException($"Value {this} could not be parsed to a valid enumerator value: " +
-                                               $"possible values are {string.Join(", ", Enum.GetNames(prop.Type))}");
+                                               $"possible values are {string.Join(", ", Enum.GetNames(prop.Type.GetRealType()))}");
             // Enums are compared as int: GetNumberComparingValue converts the property to int, and
             // an enum's hash code is its underlying value for int-backed enums.
             return Expression.Constant(enumValue.GetHashCode(), typeof(int));

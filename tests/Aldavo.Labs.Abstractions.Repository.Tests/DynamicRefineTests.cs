@@ -38,6 +38,8 @@ public class DynamicRefineTests
     [InlineData("?code=!*", "Glue")]
     [InlineData("?city.code=MI", "Glue")]
     [InlineData("?category=Toy", "Glue,Nail")]
+    [InlineData("?formerCategory=Toy", "Saw")]
+    [InlineData("?formerCategory=>0", "Saw")]
     [InlineData("?inStock=true", "Glue,Saw")]
     [InlineData("?added=2024-05-01", "Glue,Saw")]
     [InlineData("?price=>3&price=<50", "Glue,Saw")]

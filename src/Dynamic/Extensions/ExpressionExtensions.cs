@@ -30,12 +30,12 @@ internal static class ExpressionExtensions
     /// </summary>
     internal static Expression GetNumberComparingValue(this MemberExpression prop)
     {
-        if (prop.Type.IsNumericType() && !prop.Type.IsEnum)
+        if (prop.Type.IsNumericType() && !prop.Type.GetRealType().IsEnum)
             return prop;
 
         // We assume that the mapping Enum => Int32 is the right one to do
 
-        if (prop.Type.IsEnum)
+        if (prop.Type.GetRealType().IsEnum)
             return Expression.Convert(prop, typeof(int));
 
         throw new InvalidOperationException($"{prop.Type} could not be used as comparing value");
