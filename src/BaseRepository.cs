@@ -116,12 +116,12 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
         }
 
         var entityCreationDescriptors = operationDescriptors as EntityCreationDescriptor<TEntity>[] ?? operationDescriptors.ToArray();
-        foreach (var implementationType in middlewares)
+        foreach (var middleware in middlewares)
         {
             // Each middleware gets its own copy of the array. If one middleware reorders or
             // replaces elements, the next one still sees the original order; the entities inside
             // are shared.
-            await implementationType.ExecuteAsync(entityCreationDescriptors.ToArray(), DbContext);
+            await middleware.ExecuteAsync(entityCreationDescriptors.ToArray(), DbContext);
         }
     }
 
@@ -138,10 +138,10 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
         }
 
         var entityCreationDescriptors = operationDescriptors as EntityCreationDescriptor<TEntity>[] ?? operationDescriptors.ToArray();
-        foreach (var implementationType in middlewares)
+        foreach (var middleware in middlewares)
         {
             // Each middleware gets a fresh copy of the array; the entities inside are shared.
-            await implementationType.ExecuteAsync(entityCreationDescriptors.ToArray(), DbContext);
+            await middleware.ExecuteAsync(entityCreationDescriptors.ToArray(), DbContext);
         }
     }
     
@@ -158,11 +158,11 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
         }
 
         var entityEntries = entities as EntityEntry<TEntity>[] ?? entities.ToArray();
-        foreach (var implementationType in middlewares)
+        foreach (var middleware in middlewares)
         {
             // Each middleware gets a fresh copy of the array; the entries and entities inside are
             // shared.
-            await implementationType.ExecuteAsync(entityEntries.ToArray(), DbContext);
+            await middleware.ExecuteAsync(entityEntries.ToArray(), DbContext);
         }
     }
 
@@ -179,10 +179,10 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
         }
 
         var entityEntries = entities as EntityEntry<TEntity>[] ?? entities.ToArray();
-        foreach (var implementationType in middlewares)
+        foreach (var middleware in middlewares)
         {
             // Each middleware gets a fresh copy of the array, holding the same detached entries.
-            await implementationType.ExecuteAsync(entityEntries.ToArray(), DbContext);
+            await middleware.ExecuteAsync(entityEntries.ToArray(), DbContext);
         }
     }
 
@@ -396,7 +396,7 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
 
     /// <summary>
     /// Remove all records from the given table
-    /// <strong>BE CAREFUL AS MIGHT YEAR MIGHT REMOVE DATA FROM SEVERAL TABLES</strong>
+    /// <strong>BE CAREFUL AS IT MIGHT REMOVE DATA FROM SEVERAL TABLES</strong>
     /// </summary>
     /// <param name="cancellationToken">The <see cref="CancellationToken"/> which allows operation propagation and graceful cancellation.</param>
     /// <returns>An <see cref="int"/> value where the caller can observe how many records were removed</returns>
@@ -745,8 +745,8 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
     public async Task<IEnumerable<TEntity>> UpdateManyAsync(Action<TEntity> updater, CancellationToken cancellationToken = new())
     {
         // This loads and tracks the whole table before applying the updater in memory.
-        var entity = await GetManyAsync(cancellationToken);
-        return await UpdateManyAsync(entity, updater, cancellationToken);
+        var entities = await GetManyAsync(cancellationToken);
+        return await UpdateManyAsync(entities, updater, cancellationToken);
     }
 
     /// <summary>
@@ -764,8 +764,8 @@ public abstract class BaseRepository<TEntity, TContext> : IBaseRepository<TEntit
     {
         // Matches are loaded tracked, so the updater's edits are picked up by the later
         // SaveChanges.
-        var entity = await GetManyAsync(predicate, cancellationToken);
-        return await UpdateManyAsync(entity, updater, cancellationToken);
+        var entities = await GetManyAsync(predicate, cancellationToken);
+        return await UpdateManyAsync(entities, updater, cancellationToken);
     }
 
     /// <summary>
