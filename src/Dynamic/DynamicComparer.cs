@@ -76,7 +76,7 @@ public class DynamicComparer<T> : IDynamicComparer where T : class
         if (!_path.Nested.Any()) return (matchingProperty, null);
         
         var comparerType = typeof(DynamicComparer<>).MakeGenericType(matchingProperty.PropertyType);
-        var nestedProperty = new DynamicPath(string.Join('.', _path.Nested));
+        var nestedProperty = new DynamicPath(string.Join(DynamicConstants.Separators.PropertiesPath, _path.Nested));
 
         try
         {

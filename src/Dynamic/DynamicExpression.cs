@@ -80,35 +80,35 @@ public class DynamicExpression<T> where T : class
         foreach (var entry in collection)
         {
             // Key-Value action to apply sorting... Key = _OrderBy = sorting fields
-            if (GetStringReservedValue(entry, "_OrderBy", out var orderBy))
+            if (GetStringReservedValue(entry, DynamicConstants.QueryKeys.OrderBy, out var orderBy))
             {
-                request.OrderBy = orderBy.Split(',').Select(p => new DynamicPath(p));
+                request.OrderBy = orderBy.Split(DynamicConstants.Separators.Paths).Select(p => new DynamicPath(p));
                 continue;
             }
             
             // Key-Value action to apply distinct... Key = _Distinct = field to use as distinct value
-            if (GetStringReservedValue(entry, "_Distinct", out var distinctBy))
+            if (GetStringReservedValue(entry, DynamicConstants.QueryKeys.Distinct, out var distinctBy))
             {
                 request.Distinct = new DynamicPath(distinctBy);
                 continue;
             }
             
             // Key-Value action to apply skip... Key = _Skip = items to skip from the query
-            if (GetIntReservedValue(entry, "_Skip", out var skip))
+            if (GetIntReservedValue(entry, DynamicConstants.QueryKeys.Skip, out var skip))
             {
                 request.Skip = skip;
                 continue;
             }
             
             // Key-Value action to apply take... Key = _Take = items to take from the query
-            if (GetIntReservedValue(entry, "_Take", out var take))
+            if (GetIntReservedValue(entry, DynamicConstants.QueryKeys.Take, out var take))
             {
                 request.Take = take;
                 continue;
             }
             
             // Key-Value action to apply pageSize... Key = _PageSize = items to take from the query (pages)
-            if (GetIntReservedValue(entry, "_PageSize", out var size))
+            if (GetIntReservedValue(entry, DynamicConstants.QueryKeys.PageSize, out var size))
             {
                 // PageSize and Page are stored here; RefineQuery applies them through the Skip
                 // and Take that DynamicRequest derives from them.
@@ -117,7 +117,7 @@ public class DynamicExpression<T> where T : class
             }
             
             // Key-Value action to apply page... Key = _Page = page requested
-            if (GetIntReservedValue(entry, "_Page", out var page))
+            if (GetIntReservedValue(entry, DynamicConstants.QueryKeys.Page, out var page))
             {
                 request.Page = page;
                 continue;

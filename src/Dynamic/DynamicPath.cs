@@ -16,7 +16,7 @@ public class DynamicPath : DynamicValue
     /// </summary>
     public DynamicSorting SortDirection => StartingModifier switch
     {
-        "-" => DynamicSorting.Descending,
+        DynamicConstants.Modifiers.DescendingSorting => DynamicSorting.Descending,
         _ => DynamicSorting.Ascending
     };
     
@@ -24,7 +24,7 @@ public class DynamicPath : DynamicValue
     /// Define the 3-tier paths: rootProperty.subProperty.nestedProperty
     /// </summary>
     public IEnumerable<string> PathThree => ToString()
-        .Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        .Split(DynamicConstants.Separators.PropertiesPath, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     
     /// <summary>
     /// Define the root property requested, parsing the provided path

@@ -19,8 +19,7 @@ public class DynamicRequest
             if (this._pageSize != null)
             {
                 var page = Math.Max(this._page ?? 1, 1);
-                var size = this._pageSize;
-                return (page - 1) * size;
+                return (page - 1) * this._pageSize;
             }
 
             return this._skip;
