@@ -76,16 +76,16 @@ public class DynamicComparer<T> : IDynamicComparer where T : class
         if (!_path.Nested.Any()) return (matchingProperty, null);
         
         var comparerType = typeof(DynamicComparer<>).MakeGenericType(matchingProperty.PropertyType);
-        var nestedProperty = new DynamicPath(string.Join(DynamicConstants.Separators.PropertiesPath, _path.Nested));
+        var nestedPath = new DynamicPath(string.Join(DynamicConstants.Separators.PropertiesPath, _path.Nested));
 
         try
         {
             // The nested comparer receives the same values, so the whole chain shares one filter
             // definition.
-            var instance = Activator.CreateInstance(comparerType, nestedProperty, _values);
-            return instance is IDynamicComparer dynamicProperty
-                ? (matchingProperty, dynamicProperty)
-                : throw new Exception($"Could not created nested DynamicProperty for '{nestedProperty}'");
+            var instance = Activator.CreateInstance(comparerType, nestedPath, _values);
+            return instance is IDynamicComparer nestedComparer
+                ? (matchingProperty, nestedComparer)
+                : throw new Exception($"Could not created nested DynamicProperty for '{nestedPath}'");
         }
         catch (TargetInvocationException ex)
         {

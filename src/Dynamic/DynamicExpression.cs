@@ -123,7 +123,7 @@ public class DynamicExpression<T> where T : class
                 continue;
             }
 
-            // If the passed key "looks" like a field -> transforms it into a DynamicProperty
+            // If the passed key "looks" like a field -> transforms it into a DynamicComparer
             list.Add(new DynamicComparer<T>(entry));
         }
 

@@ -403,10 +403,10 @@ internal partial class AbstractedSet<TEntity, TDbContext> : IAbstractedSet<TEnti
     private Task<TEntity?> UpdateOneAsync<TDto>(
         TEntity? entity, TDto dtoModel,
         CancellationToken cancellationToken = default
-    ) where TDto : class => UpdateOneAsync(entity, _ =>
+    ) where TDto : class => UpdateOneAsync(entity, target =>
     {
         // Map entity
-        Mapper.Map(dtoModel).Over(_);
+        Mapper.Map(dtoModel).Over(target);
     }, cancellationToken);
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Linq.Expressions;
 using Microsoft.AspNetCore.Http;
-using Aldavo.Labs.Abstractions.Repository.Dynamic.Extensions;
 
 namespace Aldavo.Labs.Abstractions.Repository.Dynamic.Extensions;
 
