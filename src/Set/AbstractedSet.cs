@@ -79,11 +79,11 @@ internal partial class AbstractedSet<TEntity, TDbContext> : IAbstractedSet<TEnti
     {
         // Init variables
         _dbContext = dbContext;
-        // The primary key name is looked up once per instance. An empty result is stored as it is
-        // and only fails later, when GetEntityKey or a key-based operation needs it.
         _repository = repository;
 
         // Discover primary key
+        // The primary key name is looked up once per instance. An empty result is stored as it is
+        // and only fails later, when GetEntityKey or a key-based operation needs it.
         _identityPropertyName = EntityKeyPropertyCache.GetPrimaryKeyPropertyName<TEntity, TDbContext>(dbContext);
     }
 
